@@ -218,9 +218,7 @@ namespace TELVEREN
             foreach (MethodInfo method in GetType().GetMethods())
             {
                 string name = method.Name;
-                // Substring(0, 4) throws for any public method whose name is shorter than four
-                // characters, which includes inherited members.
-                if (name.Substring(0, 4) != "cmd_") {
+                if (!name.StartsWith("cmd_")) {
                     continue;  // 过滤掉无关函数。
                 }
                 name = name.Substring(4);
@@ -294,7 +292,7 @@ namespace TELVEREN
             });
             foreach (var method in methods)
             {
-                if (method.Name.Substring(0, 4) != "cmd_")
+                if (!method.Name.StartsWith("cmd_"))
                 {
                     continue;  // 过滤掉无关函数。
                 }

@@ -56,8 +56,7 @@ namespace TELVEREN
                 return false;
             }
 
-            // This only clears the reference. The loop in Service does not check it, so it keeps
-            // reading lines after Stop.
+            // Service checks the reference before reading the next line.
             thread = null;
 
             return true;
@@ -66,14 +65,14 @@ namespace TELVEREN
         private void Service()
         {
             commandTarget.OnClientConnected();
-            while (true)
+            while (thread != null)
             {
                 try
                 {
                     writer.Write(CommandTarget.Prompt);
-                    // ReadLine returns null at end of input. Tokenizing null throws, and the catch
-                    // logs it on each pass of the loop.
+                    // ReadLine returns null at end of input, which ends the console.
                     string line = System.Console.ReadLine();
+                    if (line == null) break;
 
                     commandTarget.OnCommand(line);
                 }

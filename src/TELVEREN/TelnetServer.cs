@@ -175,7 +175,7 @@ namespace TELVEREN
                 charBuffer = new CharBuffer();
                 inputCursor = 0;
                 beginOffset = 0;
-                lastSearchIndex = history.Count - 1;
+                lastSearchIndex = history.Count;
             }
 
             public void ExecuteCommand()

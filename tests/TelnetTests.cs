@@ -1,0 +1,82 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using TELVEREN;
+using Xunit;
+
+public class TelnetTests
+{
+    static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Reads until the text has arrived, and returns all read.
+    /// </summary>
+    static string ReadUntil(NetworkStream stream, string text)
+    {
+        StringBuilder got = new StringBuilder();
+        byte[] buf = new byte[1024];
+        stream.ReadTimeout = 5000;
+        while (!got.ToString().Contains(text))
+        {
+            int n = stream.Read(buf, 0, buf.Length);
+            Assert.True(n > 0, "closed before: " + text);
+            got.Append(Encoding.Latin1.GetString(buf, 0, n));
+        }
+        return got.ToString();
+    }
+
+    static void Send(NetworkStream stream, string keys)
+    {
+        byte[] bs = Encoding.Latin1.GetBytes(keys);
+        stream.Write(bs, 0, bs.Length);
+    }
+
+    [Fact]
+    public void AuthedClientRunsCommands()
+    {
+        int port = FreePort();
+        TelnetServer server = Program.StartTelnet(port, "secret");
+        using (TcpClient client = new TcpClient("127.0.0.1", port))
+        {
+            NetworkStream stream = client.GetStream();
+            ReadUntil(stream, "Pwd: ");
+            Send(stream, "secret\r\n");
+            ReadUntil(stream, "Authed\r\nShell> ");
+            Send(stream, "test 4 x\r\n");
+            ReadUntil(stream, "n = 4, s = x\r\n");
+            Send(stream, "test 5\r\n");
+            ReadUntil(stream, "n = 5, s = def\r\n");
+            // Up brings back the last command; Left, then a key, inserts.
+            Send(stream, "\u001b[A\u001b[D1\r\n");
+            ReadUntil(stream, "n = 15, s = def\r\n");
+            Send(stream, "bye\r\n");
+            ReadUntil(stream, "Bye.\r\n");
+            Assert.Equal(0, stream.Read(new byte[16], 0, 16));
+        }
+        server.Stop();
+    }
+
+    [Fact]
+    public void WrongPasswordAsksAgain()
+    {
+        int port = FreePort();
+        TelnetServer server = Program.StartTelnet(port, "secret");
+        using (TcpClient client = new TcpClient("127.0.0.1", port))
+        {
+            NetworkStream stream = client.GetStream();
+            ReadUntil(stream, "Pwd: ");
+            Send(stream, "wrong\r\nhelp\r\n");
+            string reply = ReadUntil(stream, "help\r\nPwd: ");
+            Assert.DoesNotContain("Authed", reply);
+            Assert.DoesNotContain("Command list", reply);
+        }
+        server.Stop();
+    }
+}
