@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using TELVEREN;
 using Xunit;
 
@@ -13,6 +14,27 @@ public class TelnetTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>
+    /// The server starts listening on its own thread, a moment after Start.
+    /// </summary>
+    static TcpClient Connect(int port)
+    {
+        TcpClient client = null;
+        SpinWait.SpinUntil(() =>
+        {
+            try
+            {
+                client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }, 5000);
+        return client;
     }
 
     /// <summary>
@@ -43,7 +65,7 @@ public class TelnetTests
     {
         int port = FreePort();
         TelnetServer server = Program.StartTelnet(port, "secret");
-        using (TcpClient client = new TcpClient("127.0.0.1", port))
+        using (TcpClient client = Connect(port))
         {
             NetworkStream stream = client.GetStream();
             ReadUntil(stream, "Pwd: ");
@@ -68,7 +90,7 @@ public class TelnetTests
     {
         int port = FreePort();
         TelnetServer server = Program.StartTelnet(port, "secret");
-        using (TcpClient client = new TcpClient("127.0.0.1", port))
+        using (TcpClient client = Connect(port))
         {
             NetworkStream stream = client.GetStream();
             ReadUntil(stream, "Pwd: ");
