@@ -7,20 +7,18 @@ using Xunit;
 
 public class TelnetTests
 {
-    static int FreePort()
+    /// <summary>
+    /// Starts the server as the program does, on a free port, and connects once it listens: it
+    /// starts listening on its own thread, a moment after Start.
+    /// </summary>
+    static TcpClient StartAndConnect(out TelnetServer server)
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return port;
-    }
+        server = Program.StartTelnet(port, "secret");
 
-    /// <summary>
-    /// The server starts listening on its own thread, a moment after Start.
-    /// </summary>
-    static TcpClient Connect(int port)
-    {
         TcpClient client = null;
         SpinWait.SpinUntil(() =>
         {
@@ -63,9 +61,8 @@ public class TelnetTests
     [Fact]
     public void AuthedClientRunsCommands()
     {
-        int port = FreePort();
-        TelnetServer server = Program.StartTelnet(port, "secret");
-        using (TcpClient client = Connect(port))
+        TelnetServer server;
+        using (TcpClient client = StartAndConnect(out server))
         {
             NetworkStream stream = client.GetStream();
             ReadUntil(stream, "Pwd: ");
@@ -88,9 +85,8 @@ public class TelnetTests
     [Fact]
     public void WrongPasswordAsksAgain()
     {
-        int port = FreePort();
-        TelnetServer server = Program.StartTelnet(port, "secret");
-        using (TcpClient client = Connect(port))
+        TelnetServer server;
+        using (TcpClient client = StartAndConnect(out server))
         {
             NetworkStream stream = client.GetStream();
             ReadUntil(stream, "Pwd: ");
