@@ -29,6 +29,14 @@ public class CoreTests
         }
     }
 
+    class Slow : Component, IFrameDrived
+    {
+        public void OnFrame(int timeElapsed)
+        {
+            System.Threading.Thread.Sleep(30);
+        }
+    }
+
     [Fact]
     public void HoldsTicksAndClosesComponents()
     {
@@ -59,11 +67,26 @@ public class CoreTests
     }
 
     [Fact]
+    public void CoreInsideACoreKeepsItsOwnComponents()
+    {
+        Core parent = new Core();
+        Core child = new Core();
+        Ticker inner = new Ticker();
+        child.AddComponent("inner", inner);
+        parent.AddComponent("child", child);
+
+        Assert.Same(inner, child.GetComponent("inner"));
+        parent.Close();
+        Assert.True(inner.Closed);
+    }
+
+    [Fact]
     public void ThrowingComponentDoesNotStopTheFrame()
     {
         Core core = new Core();
         Ticker after = new Ticker();
         core.AddComponent("broken", new Broken());
+        core.AddComponent(new Slow());
         core.AddComponent("after", after);
 
         core.RunOneFrame(5);

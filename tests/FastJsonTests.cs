@@ -6,6 +6,8 @@ using Xunit;
 
 public class FastJsonTests
 {
+    public enum Mood { Glad, Sad }
+
     public class Save
     {
         public string name;
@@ -13,6 +15,7 @@ public class FastJsonTests
         public float speed;
         public int[] scores;
         public Dictionary<string, object> extra;
+        public Mood[] moods;
     }
 
     [Fact]
@@ -56,6 +59,7 @@ public class FastJsonTests
             speed = 2.5f,
             scores = new[] { 3, 0, 9 },
             extra = new Dictionary<string, object> { ["inner"] = new Dictionary<string, object> { ["k"] = "v" } },
+            moods = new[] { Mood.Glad, Mood.Sad },
         };
 
         Save back = FastJson.BinaryDeserialize<Save>(FastJson.BinarySerialize(save));
@@ -65,6 +69,7 @@ public class FastJsonTests
         Assert.Equal(2.5f, back.speed);
         Assert.Equal(new[] { 3, 0, 9 }, back.scores);
         Assert.Equal("v", ((Dictionary<string, object>)back.extra["inner"])["k"]);
+        Assert.Equal(new[] { Mood.Glad, Mood.Sad }, back.moods);
     }
 
     [Fact]

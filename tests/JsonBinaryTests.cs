@@ -57,4 +57,16 @@ public class JsonBinaryTests
         Exception unknown = Assert.Throws<Exception>(() => JsonBinary.Deserialize(new byte[] { 0, 99 }));
         Assert.Equal("Failed to parse type:99", unknown.Message);
     }
+
+    [Fact]
+    public void RefusedValueLeavesNothingForTheNextSerialize()
+    {
+        Exception refused = Assert.Throws<Exception>(() => JsonBinary.Serialize(new Dbase { ["ok"] = 1, ["when"] = DateTime.Now }, false));
+        Assert.Equal("Failed to encode type:System.DateTime", refused.Message);
+
+        Dbase back = JsonBinary.Deserialize<Dbase>(JsonBinary.Serialize(new Dbase { ["ab"] = 2 }, false));
+
+        Assert.Equal(2, back["ab"]);
+        Assert.Single(back);
+    }
 }

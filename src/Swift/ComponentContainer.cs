@@ -27,7 +27,11 @@ namespace Swift
         public void Add(string name, Component com)
         {
             com.Name = name;
-            com.Container = this;
+            // A Core keeps the container it owns.
+            if (!(com is Core))
+            {
+                com.Container = this;
+            }
             All.Add(com);
             com.OnAdded();
         }

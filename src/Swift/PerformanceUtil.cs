@@ -9,8 +9,12 @@ namespace Swift
     {
         static Dictionary<string, ProfileData> loads = new Dictionary<string, ProfileData>();
 
+        /// <summary>
+        /// A component added without a name is recorded under the empty name.
+        /// </summary>
         public static void AddLoadData(string name, int used)
         {
+            name = name ?? string.Empty;
             lock (loads)
             {
                 ProfileData data = null;

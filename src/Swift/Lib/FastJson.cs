@@ -486,7 +486,7 @@ namespace Swift.Lib
                 // 枚举类型存储为32位符号整数
                 if (etype != null && etype.IsEnum)
                 {
-                    value = Enum.Parse(etype, value as string);
+                    value = Enum.ToObject(etype, value);
                 }                
 
                 // 将反序列化的元素保存到数组中

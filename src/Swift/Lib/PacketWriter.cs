@@ -12,7 +12,7 @@ namespace Swift.Lib
         private static PacketWriter curWriter;
 
         /// <summary>
-        /// The current thread's writer, reused: each ToArray empties it.
+        /// The current thread's writer, reused: it is emptied each time it is taken and by each ToArray.
         /// </summary>
         public static PacketWriter CurWriter
         {
@@ -22,6 +22,7 @@ namespace Swift.Lib
                 {
                     curWriter = new PacketWriter();
                 }
+                curWriter.OutStream.SetLength(0);
                 return curWriter;
             }
         }
