@@ -177,6 +177,7 @@ public class DataObject : IDirtyObject {
 			var list = (T[])listValue;
 			if(index >=0 && index < list.Length) {
 				list[index] = value;
+				if(!isMarkAsDirty) return;
 				SetToDirty();
 				dirtyFields[key] = list;
 			}
@@ -190,6 +191,7 @@ public class DataObject : IDirtyObject {
 			var list = (System.Collections.IList)listValue;
 			if(index >=0 && index < list.Count) {
 				list[index] = value;
+				if(!isMarkAsDirty) return;
 				SetToDirty();
 				dirtyFields[key] = list;
 			}
@@ -220,6 +222,7 @@ public class DataObject : IDirtyObject {
 	/// A null dirty entry tells sync routines that the field was deleted.
 	/// </summary>
 	public virtual void Remove(string attribName) {
+		if(!isMarkAsDirty) { RemoveWithoutDirty(attribName); return; }
 		SetToDirty();
 		dirtyFields[attribName] = null;
 		db.Remove(attribName);

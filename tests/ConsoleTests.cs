@@ -114,6 +114,7 @@ public class ConsoleTests
         Assert.Equal("Missed argument 1 for command: test.\n", run("test"));
         Assert.Equal("Too many arguments 3 to command: test.\n", run("test 1 2 3"));
         Assert.Equal("Bad int argument 1 for command: test, got x.\n", run("test x"));
+        Assert.Equal("n = 1, s = \"x\n", run("test 1 \\\"\\x"));
 
         run("cc on");
         Assert.Equal("", run("test 1"));

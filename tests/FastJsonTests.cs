@@ -6,7 +6,7 @@ using Xunit;
 
 public class FastJsonTests
 {
-    public enum Mood { Glad, Sad }
+    public enum Mood : byte { Glad, Sad }
 
     public class Save
     {
@@ -16,6 +16,9 @@ public class FastJsonTests
         public int[] scores;
         public Dictionary<string, object> extra;
         public Mood[] moods;
+        public Mood mood;
+        public double weight;
+        public List<string> tags;
     }
 
     [Fact]
@@ -60,6 +63,9 @@ public class FastJsonTests
             scores = new[] { 3, 0, 9 },
             extra = new Dictionary<string, object> { ["inner"] = new Dictionary<string, object> { ["k"] = "v" } },
             moods = new[] { Mood.Glad, Mood.Sad },
+            mood = Mood.Sad,
+            weight = 1.5,
+            tags = new List<string> { "new", "hero" },
         };
 
         Save back = FastJson.BinaryDeserialize<Save>(FastJson.BinarySerialize(save));
@@ -70,6 +76,9 @@ public class FastJsonTests
         Assert.Equal(new[] { 3, 0, 9 }, back.scores);
         Assert.Equal("v", ((Dictionary<string, object>)back.extra["inner"])["k"]);
         Assert.Equal(new[] { Mood.Glad, Mood.Sad }, back.moods);
+        Assert.Equal(Mood.Sad, back.mood);
+        Assert.Equal(1.5, back.weight);
+        Assert.Equal(new List<string> { "new", "hero" }, back.tags);
     }
 
     [Fact]

@@ -112,6 +112,14 @@ public class RecordTests
         Assert.True(two.Removed);
         bag.Clear();
         Assert.Equal(0, bag.Count);
+
+        // An entity imported without dirty marking stays clean when a field is removed or set.
+        Domain clean = new Domain();
+        Bag imported = new Bag(clean);
+        imported.ImportDbase(new Dbase { ["4"] = new Dbase { ["x"] = 1, ["arr"] = new[] { 1 } } }, false);
+        imported.Query("4").Remove("x");
+        imported.Query("4").SetArray("arr", 0, 2);
+        Assert.Empty(clean.Dirty);
     }
 
     [Fact]

@@ -105,4 +105,28 @@ public class RpcConnectionTests : IDisposable
         Assert.False(b.IsConnected);
         pair[0].Close();
     }
+
+    [Fact]
+    public void CompressedBodyPastTheLimitDisposesTheReceiver()
+    {
+        Socket[] pair = ConnectedPair();
+        RpcConnection b = RpcConnection.Create(pair[1]);
+        b.CanReceive = true;
+        byte[] body = RpcConnection.SerializeArgs(new Dbase { ["text"] = new string('a', RpcConnection.MAX_BODY_LEN) });
+        byte[] packed = CompressUtil.SharpZipCompress(body, 0, body.Length);
+        PacketWriter writer = new PacketWriter();
+        writer.WriteUint8(RpcConnection.SYN_CODE1);
+        writer.WriteUint8(RpcConnection.SYN_CODE2);
+        writer.WriteInt32(0);
+        writer.WriteUint8(2); // compressed message
+        writer.WriteUint16(5);
+        writer.WriteBuffer2(packed);
+
+        pair[0].Send(writer.ToArray());
+
+        object[] lost = Next();
+        Assert.Same(b, lost[0]);
+        Assert.True((bool)lost[1]);
+        pair[0].Close();
+    }
 }

@@ -72,8 +72,11 @@ public class TelnetTests
             ReadUntil(stream, "n = 4, s = x\r\n");
             Send(stream, "test 5\r\n");
             ReadUntil(stream, "n = 5, s = def\r\n");
-            // Up brings back the last command; Left, then a key, inserts.
-            Send(stream, "\u001b[A\u001b[D1\r\n");
+            // Up brings back the last command, even when its keys come in two reads; Left, then a
+            // key, inserts.
+            Send(stream, "\u001b[");
+            Thread.Sleep(200);
+            Send(stream, "A\u001b[D1\r\n");
             ReadUntil(stream, "n = 15, s = def\r\n");
             Send(stream, "bye\r\n");
             ReadUntil(stream, "Bye.\r\n");
@@ -91,7 +94,9 @@ public class TelnetTests
             NetworkStream stream = client.GetStream();
             ReadUntil(stream, "Pwd: ");
             Send(stream, "wrong\r\nhelp\r\n");
-            string reply = ReadUntil(stream, "help\r\nPwd: ");
+            // What is typed at the password prompt is not echoed.
+            string reply = ReadUntil(stream, "\r\nPwd: \r\nPwd: ");
+            Assert.DoesNotContain("wrong", reply);
             Assert.DoesNotContain("Authed", reply);
             Assert.DoesNotContain("Command list", reply);
         }

@@ -28,7 +28,8 @@ namespace Swift
 			
 				sp = value;
 				
-				sp.CsScriptShell = this;
+				if (sp != null)
+					sp.CsScriptShell = this;
 			
 			}
 		

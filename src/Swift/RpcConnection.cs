@@ -115,7 +115,7 @@ namespace Swift
         {
             lock (allConn)
             {
-                if (allConn.Count > MAX_CONNECTION)
+                if (allConn.Count >= MAX_CONNECTION)
                 {
                     LogManager.Instance.Info("超过最大连接数:{0}", MAX_CONNECTION);
                     return null;
@@ -891,7 +891,7 @@ namespace Swift
             }
             else
             {
-                byte[] desBS = CompressUtil.SharpZipDecompress(preader.GetArray(), preader.Seek, argLen);
+                byte[] desBS = CompressUtil.SharpZipDecompress(preader.GetArray(), preader.Seek, argLen, MAX_BODY_LEN);
                 args = DeserializeArgs(desBS, 0, desBS.Length);
             }
 
@@ -932,7 +932,7 @@ namespace Swift
             byte[] rawData = info.datas;
             if (IsCompressed(info.ctrlWord))
             {
-                rawData = CompressUtil.SharpZipDecompress(rawData, 0, rawData.Length);
+                rawData = CompressUtil.SharpZipDecompress(rawData, 0, rawData.Length, MAX_BODY_LEN);
             }
             Dbase args = DeserializeArgs(rawData, 0, rawData.Length);
             if (IsResponse(info.ctrlWord))

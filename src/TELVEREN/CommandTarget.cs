@@ -115,7 +115,7 @@ namespace TELVEREN
                                 case 't': c = '\t'; break;
                                 case '\\': c = '\\'; break;
                                 case '\"': c = '\"'; break;
-                                default: break;
+                                default: c = cmd[pos]; break;
                             }
                             sb.Append(c);
                             ++pos;

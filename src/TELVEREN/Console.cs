@@ -56,7 +56,7 @@ namespace TELVEREN
                 return false;
             }
 
-            // Service checks the reference before reading the next line.
+            // Service ends once the reference no longer names its thread.
             thread = null;
 
             return true;
@@ -65,14 +65,14 @@ namespace TELVEREN
         private void Service()
         {
             commandTarget.OnClientConnected();
-            while (thread != null)
+            while (thread == Thread.CurrentThread)
             {
                 try
                 {
                     writer.Write(CommandTarget.Prompt);
                     // ReadLine returns null at end of input, which ends the console.
                     string line = System.Console.ReadLine();
-                    if (line == null) break;
+                    if (line == null || thread != Thread.CurrentThread) break;
 
                     commandTarget.OnCommand(line);
                 }

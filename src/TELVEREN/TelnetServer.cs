@@ -34,7 +34,8 @@ namespace TELVEREN
             // client configurations
             public string RemoteAddress { get { return remoteAddress; } }
             private bool optEcho = false;
-            public bool OptEcho { get { return optEcho; } }
+            // Nothing typed before the password is accepted is echoed or kept in history.
+            public bool OptEcho { get { return optEcho && authed; } }
             public void SetOptionEcho(bool enabled)
             {
                 if (enabled)
@@ -335,7 +336,7 @@ namespace TELVEREN
             {
                 RedrawInputCmd = 0x1,
                 RedrawTailCmd = 0x2,
-                RefreshInputLine = 0x3,
+                RefreshInputLine = 0x4,
             };
             RequestRedraw requestRedraw;
             private void RefreshInputLine()
@@ -487,7 +488,7 @@ namespace TELVEREN
                 if ((requestRedraw & RequestRedraw.RedrawInputCmd) != 0)
                 {
                     RedrawInputCmd();
-                    requestRedraw &= ~RequestRedraw.RefreshInputLine;
+                    requestRedraw &= ~RequestRedraw.RedrawInputCmd;
                 }
                 if ((requestRedraw & RequestRedraw.RedrawTailCmd) != 0)
                 {
@@ -681,13 +682,15 @@ namespace TELVEREN
 
                     int offset = tempBufferLen;
                     int recvLen;
-                    while ((recvLen = stream.Read(recvBuffer, offset, tempBuffer.Length - offset)) > 0
+                    while ((recvLen = stream.Read(recvBuffer, 0, tempBuffer.Length - offset)) > 0
                         && !telnetServer.requestStop)
                     {
                         int copied = copyChars(tempBuffer, offset, recvBuffer, recvLen);
                         tempBufferLen += copied;
 
                         ProcessInput();
+                        // Bytes of an unfinished key wait at the head of tempBuffer.
+                        offset = tempBufferLen;
                         if (tcpClient == null || !tcpClient.Connected) break;
                         RedrawCmdByFlags();
                     }
@@ -907,10 +910,7 @@ namespace TELVEREN
                             }
                             else if (subPos < MaxSubOptionLength)
                             {
-                                if (from[i] != TELQUAL_IS)
-                                    subOption[subPos++] = from[i];
-                                else
-                                    subOption[subPos++] = (byte)'I';
+                                subOption[subPos++] = from[i];
                             }
                             break;
                         case State.TS_SB_IAC:
@@ -925,7 +925,7 @@ namespace TELVEREN
                             {
                                 if (subPos < MaxSubOptionLength)
                                     subOption[subPos] = 0;
-                                if (subPos >= 2 && subOption[0] == TELOPT_TTYPE && subOption[1] == 'I')
+                                if (subPos >= 2 && subOption[0] == TELOPT_TTYPE && subOption[1] == TELQUAL_IS)
                                 {
                                     byte[] subOption2 = new byte[subPos - 2];
                                     Array.Copy(subOption, 2, subOption2, 0, subPos - 2);
@@ -936,7 +936,7 @@ namespace TELVEREN
                                     int w, h;
                                     int[] data = new int[4];
                                     for (int j = 0; j < 4; j++)
-                                        data[j] = subOption[j + 1] != 'I' ? subOption[j + 1] : 0;
+                                        data[j] = subOption[j + 1];
                                     w = (data[0] << 8) + data[1];
                                     h = (data[2] << 8) + data[3];
                                     optTerminalWidth = w;
@@ -1020,13 +1020,15 @@ namespace TELVEREN
             if (thread == null)
                 return false;
 
+            // The listener thread ends before the client list is touched.
+            requestStop = true;
+            thread.Join();
+
             foreach (var c in clientList)
                 c.Close();
             clientList.Clear();
             clientList = null;
 
-            requestStop = true;
-            thread.Join();
             thread = null;
             return true;
         }

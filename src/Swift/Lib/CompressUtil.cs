@@ -18,12 +18,22 @@ namespace Swift.Lib
             return dst.ToArray();
         }
 
-        public static byte[] SharpZipDecompress(byte[] bs, int offset, int count)
+        /// <summary>
+        /// Throws once the output would grow past maxLen.
+        /// </summary>
+        public static byte[] SharpZipDecompress(byte[] bs, int offset, int count, int maxLen)
         {
             MemoryStream dst = new MemoryStream();
             using (InflaterInputStream zip = new InflaterInputStream(new MemoryStream(bs, offset, count)))
             {
-                zip.CopyTo(dst);
+                byte[] buf = new byte[4096];
+                int n;
+                while ((n = zip.Read(buf, 0, buf.Length)) > 0)
+                {
+                    if (dst.Length + n > maxLen)
+                        throw new InvalidDataException("Decompressed body longer than " + maxLen);
+                    dst.Write(buf, 0, n);
+                }
             }
             return dst.ToArray();
         }

@@ -102,7 +102,7 @@ namespace Swift.Lib
             }
             else if (jsonOb is System.Enum)
             {
-                JSONWriter.WriteEnum((int)jsonOb);
+                JSONWriter.WriteEnum(Convert.ToInt32(jsonOb));
                 return;
             }
             else if (jsonOb is IDictionary)
@@ -305,6 +305,8 @@ namespace Swift.Lib
                 case JSONType.eJT_Double:
                     if (type == typeof(float))
                         return JSONReader.ReadSingle().flt_value;
+                    else if (type == typeof(double))
+                        return (double)JSONReader.ReadSingle().flt_value;
                     return JSONReader.ReadSingle();
                 case JSONType.eJT_String:
                     return JSONReader.ReadString();
@@ -319,6 +321,8 @@ namespace Swift.Lib
                     else
                         return DeserializeUserObject(type, JSONReader);
                 case JSONType.eJT_Enum:
+                    if (type != null && type.IsEnum)
+                        return Enum.ToObject(type, JSONReader.ReadInt32());
                     return JSONReader.ReadInt32();
                 default:
                     throw new Exception("Unkown JSON type, type=" + type);
@@ -396,7 +400,9 @@ namespace Swift.Lib
             if (healder < 0 || healder > maxElementCount)
                 throw new Exception(string.Format("The length of array is overflow, length={0}", healder));
 
-            Type etype = type.GetElementType();            
+            // A List<T> is read as a T[] and handed to the list's constructor.
+            bool isList = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+            Type etype = isList ? type.GetGenericArguments()[0] : type.GetElementType();
             IList Values = null;
            
             // 创建数组对象
@@ -498,7 +504,7 @@ namespace Swift.Lib
 
             // 将反序列化的值赋值给数组
             if (etype != null)
-                return (Values as ArrayList).ToArray(etype);
+                return isList ? Activator.CreateInstance(type, (Values as ArrayList).ToArray(etype)) : (Values as ArrayList).ToArray(etype);
 
             return Values;
         }

@@ -74,7 +74,7 @@ namespace Swift.Lib
                 return false;
             }
             // Reads the whole file into memory; a short read counts as failure.
-            FileStream fSrc = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
+            using FileStream fSrc = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
             byte[] bytes = new byte[fSrc.Length];
             if (fSrc.Read(bytes, 0, (int)fSrc.Length) != fSrc.Length)
             {
@@ -84,7 +84,7 @@ namespace Swift.Lib
 
             // FileMode.Create truncates dstFile before compressing, so a failed CompressBytes
             // leaves it empty.
-            FileStream fDst = new FileStream(dstFile, FileMode.Create, FileAccess.Write);
+            using FileStream fDst = new FileStream(dstFile, FileMode.Create, FileAccess.Write);
             byte[] result = CompressBytes(bytes);
             if (result == null)
             {
@@ -108,7 +108,7 @@ namespace Swift.Lib
                 return false;
             }
 
-            FileStream fSrc = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
+            using FileStream fSrc = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
             byte[] bytes = new byte[fSrc.Length];
             if (fSrc.Read(bytes, 0, (int)fSrc.Length) != fSrc.Length)
             {
@@ -117,7 +117,7 @@ namespace Swift.Lib
             }
 
             // dstFile is truncated before decoding, so a failed UncompressBytes leaves it empty.
-            FileStream fDst = new FileStream(dstFile, FileMode.Create, FileAccess.Write);
+            using FileStream fDst = new FileStream(dstFile, FileMode.Create, FileAccess.Write);
             byte[] result = UncompressBytes(bytes);
             if (result == null)
             {
