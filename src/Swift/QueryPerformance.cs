@@ -44,7 +44,7 @@ namespace Swift
         {
             get
             {
-                return (double)stopwatch.ElapsedTicks / (double)frequency * 1000;
+                return (double)stopwatch.ElapsedTicks / frequency * 1000;
             }
         }
     }

@@ -655,11 +655,11 @@ namespace Swift
             PacketReader preader = new PacketReader(recvWindow.Buffer, recvWindow.PktStart, recvWindow.ReceivedLength);
             preader.Seek += 2; //skip Code1/code2
             int cookie = preader.ReadInt32();
-            byte ctrlWord = (byte)preader.ReadUint8();
+            byte ctrlWord = preader.ReadUint8();
             ushort msgID = 0;
             if (!IsResponse(ctrlWord))
             {
-                msgID = (ushort)preader.ReadUint16();
+                msgID = preader.ReadUint16();
                 return String.Format("Msg:{0}, cookie:{1}\n", msgID, cookie) +
                     BuildPacketString(bs, offset, count);
             }
@@ -698,7 +698,7 @@ namespace Swift
                             }
 
                             preader.ReadInt32(); //cookie
-                            byte ctrlWord = (byte)preader.ReadUint8(); //ctrlWord
+                            byte ctrlWord = preader.ReadUint8(); //ctrlWord
                             if (!IsResponse(ctrlWord))
                             {
                                 this.waitRecvLen = 11; //2+4+1+2+2
@@ -706,7 +706,7 @@ namespace Swift
                             }
                             else
                             {
-                                int bodyLen = (int)preader.ReadUint16();
+                                int bodyLen = preader.ReadUint16();
                                 //为了让答复消息体长不为0
                                 bodyLen = (bodyLen == 0) ? 1 : bodyLen;
                                 waitRecvLen = 2 + 4 + 1 + 2 + bodyLen;
@@ -728,7 +728,7 @@ namespace Swift
                             //No1    No2   No3-No6   No7      No8-No9 No10-No11
                             PacketReader preader = new PacketReader(recvWindow.Buffer, recvWindow.PktStart, this.waitRecvLen);
                             preader.Seek += 9; //skip Code1/code2/cookie/ctrlWord/msgID
-                            int bodyLen = (int)preader.ReadUint16();
+                            int bodyLen = preader.ReadUint16();
                             //为了让消息体长不为0
                             bodyLen = (bodyLen == 0) ? 1 : bodyLen;
                             this.waitRecvLen = 11 + bodyLen; //2+4+1+2+2+body
@@ -785,10 +785,10 @@ namespace Swift
 
             multiInfo = new MultiPacketInfo();
             multiInfo.cookie = reader.ReadInt32();
-            multiInfo.ctrlWord = (byte)reader.ReadUint8();
+            multiInfo.ctrlWord = reader.ReadUint8();
             if (!IsResponse(multiInfo.ctrlWord))
             {
-                multiInfo.msgID = (ushort)reader.ReadUint16();
+                multiInfo.msgID = reader.ReadUint16();
             }
             multiInfo.totalTimes = reader.ReadInt32();
             multiInfo.totalLen = reader.ReadInt32();
@@ -857,11 +857,11 @@ namespace Swift
             PacketReader preader = new PacketReader(bs, offset, len);
             preader.Seek += 2; //skip Code1/code2
             int cookie = preader.ReadInt32();
-            byte ctrlWord = (byte)preader.ReadUint8();
+            byte ctrlWord = preader.ReadUint8();
             ushort msgID = 0;
             if (!IsResponse(ctrlWord))
-                msgID = (ushort)preader.ReadUint16();
-            int argLen = (int)preader.ReadUint16();
+                msgID = preader.ReadUint16();
+            int argLen = preader.ReadUint16();
 
             if ((Attrib & ATTRIB_DEBUG_CLIENT) != 0)
             {

@@ -253,7 +253,7 @@ namespace Swift.Lib {
                     byte[] byteArr = new byte[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        byteArr[i] = (byte)reader.ReadUint8();
+                        byteArr[i] = reader.ReadUint8();
                     }
                     return byteArr;
                 case JsonBinary.TYPE_CHAR:
@@ -267,7 +267,7 @@ namespace Swift.Lib {
                     ushort[] ushortArr = new ushort[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        ushortArr[i] = (ushort)reader.ReadUint16();
+                        ushortArr[i] = reader.ReadUint16();
                     }
                     return ushortArr;
                 case JsonBinary.TYPE_UINT32:
@@ -288,14 +288,14 @@ namespace Swift.Lib {
                     sbyte[] sbyteArr = new sbyte[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        sbyteArr[i] = (sbyte)reader.ReadInt8();
+                        sbyteArr[i] = reader.ReadInt8();
                     }
                     return sbyteArr;
                 case JsonBinary.TYPE_INT16:
                     short[] shortArr = new short[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        shortArr[i] = (short)reader.ReadInt16();
+                        shortArr[i] = reader.ReadInt16();
                     }
                     return shortArr;
                 case JsonBinary.TYPE_INT32:
@@ -337,14 +337,14 @@ namespace Swift.Lib {
                     decimal[] decArr = new decimal[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        decArr[i] = (decimal)reader.ReadDecimal();
+                        decArr[i] = reader.ReadDecimal();
                     }
                     return decArr;
                 case JsonBinary.TYPE_STRING:
                     string[] strArr = new string[healder];
                     for (int i = 0; i < healder; i++)
                     {
-                        strArr[i] = (string)reader.ReadString2();
+                        strArr[i] = reader.ReadString2();
                     }
                     return strArr;
                 case JsonBinary.TYPE_DBASE: // 采用二进制格式进行编码
@@ -390,7 +390,7 @@ namespace Swift.Lib {
                 case JsonBinary.TYPE_BOOLEAN:
                     return reader.ReadBool();
                 case JsonBinary.TYPE_BYTE:
-                    return (byte)reader.ReadUint8();
+                    return reader.ReadUint8();
                 case JsonBinary.TYPE_CHAR:
                     return (char)reader.ReadUint16();
                 case JsonBinary.TYPE_UINT16:
@@ -400,7 +400,7 @@ namespace Swift.Lib {
                 case JsonBinary.TYPE_UINT64:
                     return reader.ReadVarLenUint64();
                 case JsonBinary.TYPE_SBYTE:
-                    return (sbyte)reader.ReadInt8();
+                    return reader.ReadInt8();
                 case JsonBinary.TYPE_INT16:
                     return (short)reader.ReadVarLenInt32();
                 case JsonBinary.TYPE_INT32:
@@ -408,13 +408,13 @@ namespace Swift.Lib {
                 case JsonBinary.TYPE_INT64:
                     return reader.ReadVarLenInt64();
                 case JsonBinary.TYPE_FLOAT:
-                    return (float)reader.ReadFloat();
+                    return reader.ReadFloat();
                 case JsonBinary.TYPE_FIXED_FLOAT:
-                    return (Float)reader.ReadFixedFloat();
+                    return reader.ReadFixedFloat();
                 case JsonBinary.TYPE_DOUBLE:
-                    return (double)reader.ReadDouble();
+                    return reader.ReadDouble();
                 case JsonBinary.TYPE_DECINAL:
-                    return (decimal)reader.ReadDecimal();
+                    return reader.ReadDecimal();
                 case JsonBinary.TYPE_STRING:
                     return reader.ReadVarLenString();
                 case JsonBinary.TYPE_DBASE: // 采用二进制格式进行编码
