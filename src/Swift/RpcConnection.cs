@@ -544,7 +544,7 @@ namespace Swift
             recvSAEA.Completed += OnReceived;
             recvWindow = new RecvWindow(maxRecvPktLen);
             curState = STATE.RECV_STATE_1;
-            waitRecvLen = 2 + 4 + 1 + 2; //消息最小字节数
+            waitRecvLen = LEN_STATE_1; //消息最小字节数
         }
         /// <summary>
         /// 释放接收器
@@ -701,7 +701,7 @@ namespace Swift
                             byte ctrlWord = preader.ReadUint8(); //ctrlWord
                             if (!IsResponse(ctrlWord))
                             {
-                                this.waitRecvLen = 11; //2+4+1+2+2
+                                this.waitRecvLen = LEN_STATE_1 + LEN_STATE_2; //2+4+1+2+2
                                 this.curState = STATE.RECV_STATE_2;
                             }
                             else
@@ -709,7 +709,7 @@ namespace Swift
                                 int bodyLen = preader.ReadUint16();
                                 //为了让答复消息体长不为0
                                 bodyLen = (bodyLen == 0) ? 1 : bodyLen;
-                                waitRecvLen = 2 + 4 + 1 + 2 + bodyLen;
+                                waitRecvLen = LEN_STATE_1 + bodyLen;
                                 curState = STATE.RECV_STATE_3;
 
                                 if (waitRecvLen > maxRecvPktLen)
@@ -727,11 +727,11 @@ namespace Swift
                             //Code1, code2 / cookie/        /msgID/ /msgLen
                             //No1    No2   No3-No6   No7      No8-No9 No10-No11
                             PacketReader preader = new PacketReader(recvWindow.Buffer, recvWindow.PktStart, this.waitRecvLen);
-                            preader.Seek += 9; //skip Code1/code2/cookie/ctrlWord/msgID
+                            preader.Seek += LEN_STATE_1; //skip Code1/code2/cookie/ctrlWord/msgID
                             int bodyLen = preader.ReadUint16();
                             //为了让消息体长不为0
                             bodyLen = (bodyLen == 0) ? 1 : bodyLen;
-                            this.waitRecvLen = 11 + bodyLen; //2+4+1+2+2+body
+                            this.waitRecvLen = LEN_STATE_1 + LEN_STATE_2 + bodyLen; //2+4+1+2+2+body
                             curState = STATE.RECV_STATE_3;
 
                             if (waitRecvLen > maxRecvPktLen)
@@ -749,7 +749,7 @@ namespace Swift
                             recvWindow.PktStart += waitRecvLen;
 
                             //进入下一个包的接收状态
-                            waitRecvLen = 2 + 4 + 1 + 2; //消息最小字节数
+                            waitRecvLen = LEN_STATE_1; //消息最小字节数
                             curState = STATE.RECV_STATE_1;
                             break;
                         }

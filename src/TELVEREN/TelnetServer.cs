@@ -825,46 +825,46 @@ namespace TELVEREN
                         case State.TS_IAC:
                             switch (from[i])
                             {
-                                case 255: //IAC
-                                    to[nextChar++] = 255;
+                                case IAC:
+                                    to[nextChar++] = IAC;
                                     state = State.TS_DATA;
                                     break;
-                                case 253: //DO
+                                case DO:
                                     state = State.TS_DO;
                                     break;
-                                case 254: //DONT
+                                case DONT:
                                     state = State.TS_DONT;
                                     break;
-                                case 251: //WILL
+                                case WILL:
                                     state = State.TS_WILL;
                                     break;
-                                case 252://WONT
+                                case WONT:
                                     state = State.TS_WONT;
                                     break;
-                                case 243: //BREAK
+                                case BREAK:
                                     SendBytes(telnetBreakResponse);
                                     break;
-                                case 244:   // Interrupt
+                                case IP:   // Interrupt
                                     SendBytes(telnetInterruptResponse);
                                     break;
-                                case 246: //AYT
+                                case AYT:
                                     SendRawText("\n[-Yes-] \n");
                                     break;
-                                case 245:   //AO
+                                case AO:
                                     SendBytes(telnetAbortResponse);
                                     break;
-                                case 250: //SB
+                                case SB:
                                     state = State.TS_SB;
                                     subPos = 0;
                                     break;
-                                case 240: //SE
+                                case SE:
                                 default:
                                     state = State.TS_DATA;
                                     break;
                             }
                             break;
                         case State.TS_DO:
-                            if (from[i] == 6)   // DO TM
+                            if (from[i] == TELOPT_TM)   // DO TM
                             {
                                 SendBytes(telnetDoTmResponse);
                             }

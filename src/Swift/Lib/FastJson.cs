@@ -559,10 +559,10 @@ namespace Swift.Lib
         // 检查rawBytes是否是有效的字典
         public static bool IsFastJson(byte[] rawBytes)
         {
-            if (rawBytes == null || rawBytes.Length < 4)
+            if (rawBytes == null || rawBytes.Length < FourCC.Length)
                 return false;
 
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < FourCC.Length; ++i)
             {
                 if (FastJson.FourCC[i] != rawBytes[i])
                     return false;

@@ -194,9 +194,8 @@ namespace Swift.Lib
             SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
             using (MemoryStream mStreamSrc = new MemoryStream(srcBytes, offset, count))
             {
-                // 5 here must match PropertyBytes.
-                byte[] properbyte = new byte[5];
-                mStreamSrc.Read(properbyte, 0, 5); //压缩后的属性
+                byte[] properbyte = new byte[PropertyBytes];
+                mStreamSrc.Read(properbyte, 0, PropertyBytes); //压缩后的属性
                 byte[] byteStreamSize = new byte[StreamSizeBytes];
                 mStreamSrc.Read(byteStreamSize, 0, StreamSizeBytes); //压缩后的实际长度信息
                 long streamSize = BitConverter.ToInt64(byteStreamSize, 0);
@@ -255,8 +254,8 @@ namespace Swift.Lib
             SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
             MemoryStream mStreamSrc = new MemoryStream(srcBytes, offset, count);
             MemoryStream mStreamDst = new MemoryStream();
-            byte[] properbyte = new byte[5];
-            mStreamSrc.Read(properbyte, 0, 5); //压缩后的属性
+            byte[] properbyte = new byte[PropertyBytes];
+            mStreamSrc.Read(properbyte, 0, PropertyBytes); //压缩后的属性
             byte[] byteStreamSize = new byte[StreamSizeBytes];
             mStreamSrc.Read(byteStreamSize, 0, StreamSizeBytes); //压缩后的实际长度信息
             long streamSize = BitConverter.ToInt64(byteStreamSize, 0);
@@ -291,8 +290,8 @@ namespace Swift.Lib
             SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
             MemoryStream mStreamSrc = new MemoryStream(srcBytes);
             MemoryStream mStreamDst = new MemoryStream();
-            byte[] properbyte = new byte[5];
-            mStreamSrc.Read(properbyte, 0, 5); //压缩后的属性
+            byte[] properbyte = new byte[PropertyBytes];
+            mStreamSrc.Read(properbyte, 0, PropertyBytes); //压缩后的属性
             byte[] byteStreamSize = new byte[StreamSizeBytes];
             mStreamSrc.Read(byteStreamSize, 0, StreamSizeBytes); //压缩后的实际长度信息
             long streamSize = BitConverter.ToInt64(byteStreamSize, 0);
