@@ -833,7 +833,7 @@ namespace Swift
             return true;
         }
 
-        private bool ProcessReserverdMsg(ushort msgID, byte ctrlWord, int cookie, int argLen, PacketReader reader)
+        private bool ProcessReservedMsg(ushort msgID, byte ctrlWord, int cookie, int argLen, PacketReader reader)
         {
             switch (msgID)
             {
@@ -870,7 +870,7 @@ namespace Swift
             }
 
             if (msgID >= RESERVED_CMD_BEGIN)
-                return ProcessReserverdMsg(msgID, ctrlWord, cookie, argLen, preader);
+                return ProcessReservedMsg(msgID, ctrlWord, cookie, argLen, preader);
 
             Dbase args;
 

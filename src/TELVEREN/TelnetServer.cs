@@ -108,7 +108,7 @@ namespace TELVEREN
             private static byte[] telnetYesSingle = { IAC, WILL, TELOPT_SGA, TELQUAL_IS };
             private static byte[] telnetNoEcho = { IAC, WONT, TELOPT_ECHO, TELQUAL_IS };
 
-            private static byte[] tlenetAuth = { IAC, DO, TELOPT_AUTHENTICATION };
+            private static byte[] telnetAuth = { IAC, DO, TELOPT_AUTHENTICATION };
 
 
             public Client(TelnetServer telnetServer, TcpClient tcpClient)
@@ -148,7 +148,7 @@ namespace TELVEREN
                 SendBytes(telnetYesSingle);
                 SendBytes(telnetDoNaws);
                 SendBytes(telnetDoTtype);
-                SendBytes(tlenetAuth);
+                SendBytes(telnetAuth);
             }
 
             /// <summary>

@@ -396,9 +396,9 @@ namespace Swift.Lib
             // 数组中所有的子类型
             JSONType atype = JSONReader.ReadType();
             // 数组长度
-            int healder = JSONReader.ReadInt32();
-            if (healder < 0 || healder > maxElementCount)
-                throw new Exception(string.Format("The length of array is overflow, length={0}", healder));
+            int length = JSONReader.ReadInt32();
+            if (length < 0 || length > maxElementCount)
+                throw new Exception(string.Format("The length of array is overflow, length={0}", length));
 
             // A List<T> is read as a T[] and handed to the list's constructor.
             bool isList = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
@@ -415,40 +415,40 @@ namespace Swift.Lib
                 switch (atype)
                 {
                     case JSONType.eJT_Boolean:
-                        Values = new bool[healder];
+                        Values = new bool[length];
                         break;
                     case JSONType.eJT_Byte:
-                        Values = new byte[healder];
+                        Values = new byte[length];
                         break;
                     case JSONType.eJT_UInt16:
-                        Values = new ushort[healder];
+                        Values = new ushort[length];
                         break;
                     case JSONType.eJT_UInt32:
-                        Values = new uint[healder];
+                        Values = new uint[length];
                         break;
                     case JSONType.eJT_UInt64:
-                        Values = new ulong[healder];
+                        Values = new ulong[length];
                         break;
                     case JSONType.eJT_SByte:
-                        Values = new sbyte[healder];
+                        Values = new sbyte[length];
                         break;
                     case JSONType.eJT_Int16:
-                        Values = new short[healder];
+                        Values = new short[length];
                         break;
                     case JSONType.eJT_Int32:
-                        Values = new int[healder];
+                        Values = new int[length];
                         break;
                     case JSONType.eJT_Int64:
-                        Values = new long[healder];
+                        Values = new long[length];
                         break;
                     case JSONType.eJT_String:
-                        Values = new string[healder];
+                        Values = new string[length];
                         break;
                     case JSONType.eJT_Single:
-                        Values = new float[healder];
+                        Values = new float[length];
                         break;
                     case JSONType.eJT_Double:
-                        Values = new double[healder];
+                        Values = new double[length];
                         break;
                     case JSONType.eJT_Dictionary:
                     case JSONType.eJT_Array:
@@ -461,7 +461,7 @@ namespace Swift.Lib
             }
 
             // 反序列化数组元素
-            for (int i = 0; i < healder; i++)
+            for (int i = 0; i < length; i++)
             {
                 object value = null;
                 // 基础数据类型

@@ -175,8 +175,8 @@ namespace Swift.Lib {
         // 反序列化一个int字典
         private Dictionary<int, object> ReadIntDictionary()
         {
-            uint healder = reader.ReadVarLenUint32();
-            if (healder == 0)
+            uint length = reader.ReadVarLenUint32();
+            if (length == 0)
             {
                 bool hasNext = reader.ReadBool();
                 if (hasNext)
@@ -185,11 +185,11 @@ namespace Swift.Lib {
                     return null;
             }
 
-            if (healder >= JsonBinary.MAX_COUNT)
+            if (length >= JsonBinary.MAX_COUNT)
                 throw new Exception("The length of dictionary is overflow");
             
-            Dictionary<int, object> dict = new Dictionary<int, object>((int)healder);
-            for (int i = 0; i < healder; i++)
+            Dictionary<int, object> dict = new Dictionary<int, object>((int)length);
+            for (int i = 0; i < length; i++)
             {
                 int key = reader.ReadVarLenInt32();
                 object value = ReadValue();
@@ -200,8 +200,8 @@ namespace Swift.Lib {
 
         private Dbase ReadDbase()
         {
-            uint healder = reader.ReadVarLenUint32();
-            if (healder == 0)
+            uint length = reader.ReadVarLenUint32();
+            if (length == 0)
             {
                 bool hasNext = reader.ReadBool();
                 if (hasNext)
@@ -210,11 +210,11 @@ namespace Swift.Lib {
                     return null;
             }
 
-            if (healder >= JsonBinary.MAX_COUNT)
+            if (length >= JsonBinary.MAX_COUNT)
                 throw new Exception("The length of dictionary is overflow");
             
-            Dbase dict = new Dbase(healder);
-            for (int i = 0; i < healder; i++)
+            Dbase dict = new Dbase(length);
+            for (int i = 0; i < length; i++)
             {
                 string key = ReadShareString();
                 object value = ReadValue();
@@ -226,8 +226,8 @@ namespace Swift.Lib {
         // 反序列化一个数组
         private Array ReadArray()
         {
-            uint healder = reader.ReadVarLenUint32();
-            if (healder == 0)
+            uint length = reader.ReadVarLenUint32();
+            if (length == 0)
             {
                 bool hasNext = reader.ReadBool();
                 if (hasNext)
@@ -236,142 +236,142 @@ namespace Swift.Lib {
                     return null;
             }
 
-            if (healder >= JsonBinary.MAX_COUNT)
+            if (length >= JsonBinary.MAX_COUNT)
                 throw new Exception("The length of array is overflow");
           
             int atype = reader.ReadInt8();
             switch (atype)
             {
                 case JsonBinary.TYPE_BOOLEAN:
-                    bool[] boolArr = new bool[healder];
-                    for (int i = 0; i < healder; i++)
+                    bool[] boolArr = new bool[length];
+                    for (int i = 0; i < length; i++)
                     {
                         boolArr[i] = reader.ReadBool();
                     }
                     return boolArr;
                 case JsonBinary.TYPE_BYTE:
-                    byte[] byteArr = new byte[healder];
-                    for (int i = 0; i < healder; i++)
+                    byte[] byteArr = new byte[length];
+                    for (int i = 0; i < length; i++)
                     {
                         byteArr[i] = reader.ReadUint8();
                     }
                     return byteArr;
                 case JsonBinary.TYPE_CHAR:
-                    char[] charArr = new char[healder];
-                    for (int i = 0; i < healder; i++)
+                    char[] charArr = new char[length];
+                    for (int i = 0; i < length; i++)
                     {
                         charArr[i] = (char)reader.ReadUint16();
                     }
                     return charArr;
                 case JsonBinary.TYPE_UINT16:
-                    ushort[] ushortArr = new ushort[healder];
-                    for (int i = 0; i < healder; i++)
+                    ushort[] ushortArr = new ushort[length];
+                    for (int i = 0; i < length; i++)
                     {
                         ushortArr[i] = reader.ReadUint16();
                     }
                     return ushortArr;
                 case JsonBinary.TYPE_UINT32:
-                    uint[] uintArr = new uint[healder];
-                    for (int i = 0; i < healder; i++)
+                    uint[] uintArr = new uint[length];
+                    for (int i = 0; i < length; i++)
                     {
                         uintArr[i] = reader.ReadUint32();
                     }
                     return uintArr;
                 case JsonBinary.TYPE_UINT64:
-                    ulong[] ulongArr = new ulong[healder];
-                    for (int i = 0; i < healder; i++)
+                    ulong[] ulongArr = new ulong[length];
+                    for (int i = 0; i < length; i++)
                     {
                         ulongArr[i] = reader.ReadUint64();
                     }
                     return ulongArr;
                 case JsonBinary.TYPE_SBYTE:
-                    sbyte[] sbyteArr = new sbyte[healder];
-                    for (int i = 0; i < healder; i++)
+                    sbyte[] sbyteArr = new sbyte[length];
+                    for (int i = 0; i < length; i++)
                     {
                         sbyteArr[i] = reader.ReadInt8();
                     }
                     return sbyteArr;
                 case JsonBinary.TYPE_INT16:
-                    short[] shortArr = new short[healder];
-                    for (int i = 0; i < healder; i++)
+                    short[] shortArr = new short[length];
+                    for (int i = 0; i < length; i++)
                     {
                         shortArr[i] = reader.ReadInt16();
                     }
                     return shortArr;
                 case JsonBinary.TYPE_INT32:
-                    int[] intArr = new int[healder];
-                    for (int i = 0; i < healder; i++)
+                    int[] intArr = new int[length];
+                    for (int i = 0; i < length; i++)
                     {
                         intArr[i] = reader.ReadInt32();
                     }
                     return intArr;
                 case JsonBinary.TYPE_INT64:
-                    long[] longArr = new long[healder];
-                    for (int i = 0; i < healder; i++)
+                    long[] longArr = new long[length];
+                    for (int i = 0; i < length; i++)
                     {
                         longArr[i] = reader.ReadInt64();
                     }
                     return longArr;
                 case JsonBinary.TYPE_FLOAT:
-                    float[] floatArr = new float[healder];
-                    for (int i = 0; i < healder; i++)
+                    float[] floatArr = new float[length];
+                    for (int i = 0; i < length; i++)
                     {
                         floatArr[i] = reader.ReadFloat();
                     }
                     return floatArr;
                 case JsonBinary.TYPE_FIXED_FLOAT:
-                    Float[] fixFloatArr = new Float[healder];
-                    for (int i = 0; i < healder; i++)
+                    Float[] fixFloatArr = new Float[length];
+                    for (int i = 0; i < length; i++)
                     {
                         fixFloatArr[i] = reader.ReadFixedFloat();
                     }
                     return fixFloatArr;
                 case JsonBinary.TYPE_DOUBLE:
-                    double[] doubleArr = new double[healder];
-                    for (int i = 0; i < healder; i++)
+                    double[] doubleArr = new double[length];
+                    for (int i = 0; i < length; i++)
                     {
                         doubleArr[i] = reader.ReadDouble();
                     }
                     return doubleArr;
                 case JsonBinary.TYPE_DECINAL:
-                    decimal[] decArr = new decimal[healder];
-                    for (int i = 0; i < healder; i++)
+                    decimal[] decArr = new decimal[length];
+                    for (int i = 0; i < length; i++)
                     {
                         decArr[i] = reader.ReadDecimal();
                     }
                     return decArr;
                 case JsonBinary.TYPE_STRING:
-                    string[] strArr = new string[healder];
-                    for (int i = 0; i < healder; i++)
+                    string[] strArr = new string[length];
+                    for (int i = 0; i < length; i++)
                     {
                         strArr[i] = reader.ReadString2();
                     }
                     return strArr;
                 case JsonBinary.TYPE_DBASE: // 采用二进制格式进行编码
                 case JsonBinary.TYPE_DBASE1: // 采用字段名字的方式编码
-                    Dbase[] dbaseArr = new Dbase[healder];
-                    for (int i = 0; i < healder; i++)
+                    Dbase[] dbaseArr = new Dbase[length];
+                    for (int i = 0; i < length; i++)
                     {
                         dbaseArr[i] = ReadDbase();
                     }
                     return dbaseArr;
                 case JsonBinary.TYPE_INT_DICT:
-                    Dictionary<int, object>[] psArr = new Dictionary<int, object>[healder];
-                    for (int i = 0; i < healder; i++)
+                    Dictionary<int, object>[] psArr = new Dictionary<int, object>[length];
+                    for (int i = 0; i < length; i++)
                     {
                         psArr[i] = ReadIntDictionary();
                     }
                     return psArr;
                 case JsonBinary.TYPE_ARRAY:
-                    object[] arrArr = new object[healder];
-                    for (int i = 0; i < healder; i++)
+                    object[] arrArr = new object[length];
+                    for (int i = 0; i < length; i++)
                     {
                         arrArr[i] = ReadArray();
                     }
                     return arrArr;
                 case JsonBinary.TYPE_COMMON:
-                    object[] comArr = new object[healder];
-                    for (int i = 0; i < healder; i++)
+                    object[] comArr = new object[length];
+                    for (int i = 0; i < length; i++)
                     {
                         comArr[i] = ReadValue();
                     }
@@ -437,7 +437,7 @@ namespace Swift.Lib {
             {
                 shareStringList = new List<string>();
                 int blockSize = (int)reader.ReadUint32();
-                int orignalSeek = reader.Seek;
+                int originalSeek = reader.Seek;
                 reader.Seek += blockSize;
                 int length = (int)reader.ReadVarLenUint32();
                 if (length < 0)
@@ -447,7 +447,7 @@ namespace Swift.Lib {
                 {
                     shareStringList.Add(reader.ReadString());
                 }
-                reader.Seek = orignalSeek;
+                reader.Seek = originalSeek;
             }
         }
 
