@@ -114,10 +114,8 @@ public class DataObject : IDirtyObject {
 			object obj;
 			if(TryGetDefaultValue(attribName, out obj)) {
 				return (T)obj;
-			} else if(!typeof(T).IsPrimitive)
-				return default(T);
-			else
-				return default(T);
+			}
+			return default(T);
 		}
 		return (T)db.Query(attribName);
 	}

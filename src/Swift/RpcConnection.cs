@@ -876,14 +876,8 @@ namespace Swift
 
             if (argLen == 0)
             {
-                if (preader.ReadInt8() == 1)
-                {
-                    args = null;
-                }
-                else
-                {
-                    args = null;
-                }
+                preader.ReadInt8(); // 1 for a null body, 0 for an empty one
+                args = null;
             }
             else if (!IsCompressed(ctrlWord))
             {
@@ -1016,8 +1010,7 @@ namespace Swift
             {
                 get
                 {
-                    int _index = interOffset + index;
-                    return this.sendList[_index];
+                    return this.sendList[interOffset + index];
                 }
                 set
                 {

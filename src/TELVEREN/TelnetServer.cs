@@ -933,14 +933,8 @@ namespace TELVEREN
                                 }
                                 else if (subPos >= 5 && subOption[0] == TELOPT_NAWS)
                                 {
-                                    int w, h;
-                                    int[] data = new int[4];
-                                    for (int j = 0; j < 4; j++)
-                                        data[j] = subOption[j + 1];
-                                    w = (data[0] << 8) + data[1];
-                                    h = (data[2] << 8) + data[3];
-                                    optTerminalWidth = w;
-                                    optTerminalHeight = h;
+                                    optTerminalWidth = (subOption[1] << 8) + subOption[2];
+                                    optTerminalHeight = (subOption[3] << 8) + subOption[4];
                                 }
                                 state = State.TS_DATA;
                             }

@@ -435,7 +435,6 @@ namespace Swift.Lib {
             this.useShareString = reader.ReadBool();
             if (useShareString)
             {
-                shareStringList = new List<string>();
                 int blockSize = (int)reader.ReadUint32();
                 int originalSeek = reader.Seek;
                 reader.Seek += blockSize;
