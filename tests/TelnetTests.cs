@@ -68,6 +68,11 @@ public class TelnetTests
             ReadUntil(stream, "Pwd: ");
             Send(stream, "secret\r\n");
             ReadUntil(stream, "Authed\r\nShell> ");
+            // After IAC AYT the shell answers, and the next key still counts.
+            Send(stream, "\u00ff\u00f6");
+            ReadUntil(stream, "[-Yes-]");
+            Send(stream, "test 1 a\r\n");
+            ReadUntil(stream, "n = 1, s = a\r\n");
             Send(stream, "test 4 x\r\n");
             ReadUntil(stream, "n = 4, s = x\r\n");
             Send(stream, "test 5\r\n");

@@ -843,15 +843,19 @@ namespace TELVEREN
                                     break;
                                 case BREAK:
                                     SendBytes(telnetBreakResponse);
+                                    state = State.TS_DATA;
                                     break;
                                 case IP:   // Interrupt
                                     SendBytes(telnetInterruptResponse);
+                                    state = State.TS_DATA;
                                     break;
                                 case AYT:
                                     SendRawText("\n[-Yes-] \n");
+                                    state = State.TS_DATA;
                                     break;
                                 case AO:
                                     SendBytes(telnetAbortResponse);
+                                    state = State.TS_DATA;
                                     break;
                                 case SB:
                                     state = State.TS_SB;
